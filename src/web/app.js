@@ -1,0 +1,3 @@
+import { describe } from "./protocol.mjs";
+
+document.getElementById("status").textContent = describe(location.host);

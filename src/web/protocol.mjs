@@ -1,0 +1,3 @@
+export function describe(host) {
+  return "Served by " + host;
+}
