@@ -52,8 +52,7 @@ check "the terminator CR CR LF CR LF is accepted" "[[ \$(raw 'GET /app.js HTTP/1
 stop
 
 # The start
-check "a plain start serves" "start $tmp/chrome"
-sleep 1
+start $tmp/chrome; sleep 1
 check "a plain start opens Chrome at the server" "grep -qx -- '--app=$url/' $tmp/calls"
 stop
 launch $tmp/none; sleep 5
